@@ -17,9 +17,9 @@ using Microsoft.Win32;
 
 class Bootstrap : Form
 {
- static readonly string[] ReleaseSites = new[] {"https://updates.example/launcher/", "https://releases-mirror.example/", "https://mirror.example/launcher/"};
+ static readonly string[] ReleaseSites = Environment.GetEnvironmentVariable("MEDUSA_RELEASE_SITES") != null ? Environment.GetEnvironmentVariable("MEDUSA_RELEASE_SITES").Split(new[] {' '}, StringSplitOptions.RemoveEmptyEntries) : new[] {"https://updates.example/launcher/", "https://releases-mirror.example/", "https://mirror.example/launcher/"};
  static string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Medusa");
- const string PublicKey = "<RSAKeyValue><Modulus>yndhcMijCRso+4NomvZ9gN9xYBY1YsrxXVAcQg35nUkCeGc5sRZac7smRRk3R6Yf1wZtxjbY9VY9Infb/8j+MSjQK2H5Oju20VAtcYKrcXa+SmzWpqHdLJAsarqQjUBUZPpUque1eKvwUbpu3fC/0IaK+sSKDuqLduk8rCxYFheb2QQa3A4ep0AxQ4dz70DtwKfLQBsC5YqE8TESmT18pnqpLyhzNaX5lgEzdt9jZsVQ3BqvW+l+ZfM00V5yPCZdP+PQyuJ3StrxN4HbCTOKOS0d4/NLVNXatWz5eebNHmvZib92Slry2zSEGJiD3DOnAXJxtDGqYxqBV5NhLfYCGSLBr7vldTLzyKgoSEr6H/xc5/l0HyspVhEynnwwvJcEOggVkyFiLyZvYpse9q6rAKUY7WIKwUxVpaI7/7bEJOFS/wT4UFVXg+fVT6D/02mF5IZQZpieQ3Tx0YQiClAoOWdNIIIptyURzvmQF9Yun9z2BjhGBj3vCmOSswzUwBZh</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+ static readonly string PublicKey = Environment.GetEnvironmentVariable("MEDUSA_RELEASE_KEY") ?? "<RSAKeyValue><Modulus>yndhcMijCRso+4NomvZ9gN9xYBY1YsrxXVAcQg35nUkCeGc5sRZac7smRRk3R6Yf1wZtxjbY9VY9Infb/8j+MSjQK2H5Oju20VAtcYKrcXa+SmzWpqHdLJAsarqQjUBUZPpUque1eKvwUbpu3fC/0IaK+sSKDuqLduk8rCxYFheb2QQa3A4ep0AxQ4dz70DtwKfLQBsC5YqE8TESmT18pnqpLyhzNaX5lgEzdt9jZsVQ3BqvW+l+ZfM00V5yPCZdP+PQyuJ3StrxN4HbCTOKOS0d4/NLVNXatWz5eebNHmvZib92Slry2zSEGJiD3DOnAXJxtDGqYxqBV5NhLfYCGSLBr7vldTLzyKgoSEr6H/xc5/l0HyspVhEynnwwvJcEOggVkyFiLyZvYpse9q6rAKUY7WIKwUxVpaI7/7bEJOFS/wT4UFVXg+fVT6D/02mF5IZQZpieQ3Tx0YQiClAoOWdNIIIptyURzvmQF9Yun9z2BjhGBj3vCmOSswzUwBZh</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
  static Action<string> TransferStatus;
  static bool SmallTransfers;
  static string[] Args;
@@ -251,7 +251,7 @@ class Bootstrap : Form
  /// Waits up to 60 seconds for the process given by --wait-pid. If that process has already exited,
  /// ArgumentException is ignored and work continues.
  /// </summary>
- static void WaitForLauncher() { int i=Array.IndexOf(Args,"--wait-pid"); int pid; if (i>=0 && i+1<Args.Length && int.TryParse(Args[i+1],out pid)) try { using (var process=Process.GetProcessById(pid)) if (!process.WaitForExit(60000)) throw new IOException("Закрой лаунчер перед обновлением."); } catch (ArgumentException) {} }
+ static void WaitForLauncher() { int i=Array.IndexOf(Args,"--wait-pid"); int pid; if (i>=0 && i+1<Args.Length && int.TryParse(Args[i+1],out pid)) try { using (var process=Process.GetProcessById(pid)) for (int t=0; !process.HasExited; t++) { if (t==600) throw new IOException("Закрой лаунчер перед обновлением."); Thread.Sleep(100); } } catch (ArgumentException) {} }
  async System.Threading.Tasks.Task Install()
  {
   working = true; ready = false; action.Enabled = false;
@@ -261,7 +261,7 @@ class Bootstrap : Form
    {
     string requested=Path.GetFullPath(installPath.Text.Trim()).TrimEnd(Path.DirectorySeparatorChar);
     // A bare drive root is refused, because uninstall deletes the whole Root folder.
-    if (!Path.IsPathRooted(installPath.Text.Trim()) || requested.Length<=Path.GetPathRoot(requested).Length) throw new IOException("Выбери отдельную папку для EMEVRA.");
+    if (!Path.IsPathRooted(installPath.Text.Trim()) || requested.Length<=Path.GetPathRoot(installPath.Text.Trim()).Length) throw new IOException("Выбери отдельную папку для EMEVRA.");
     // A non-empty folder is accepted only if it already holds an installation or carries the
     // marker file, so installing never mixes into unrelated files.
     if (Directory.Exists(requested) && Directory.GetFileSystemEntries(requested).Length>0 && (!File.Exists(Path.Combine(requested,"current.txt")) || !File.Exists(Path.Combine(requested,"Medusa.exe"))) && (!File.Exists(Path.Combine(requested,"emevra-install.txt")) || File.ReadAllText(Path.Combine(requested,"emevra-install.txt"))!="EMEVRA installation v1")) throw new IOException("Выбери пустую папку или папку установленной EMEVRA.");
@@ -328,7 +328,7 @@ class Bootstrap : Form
    Directory.CreateDirectory(folder);
    // Shortcuts point to the starter with --check, so every launch goes through the update check
    // first.
-   var shellType=Type.GetTypeFromProgID("WScript.Shell"); dynamic shell=Activator.CreateInstance(shellType); dynamic link=shell.CreateShortcut(Path.Combine(folder,"EMEVRA.lnk")); link.TargetPath=Starter; link.Arguments="--check"; link.WorkingDirectory=Root; link.IconLocation=Path.Combine(version,"Medusa.exe")+",0"; link.Save(); System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link); System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+   dynamic shell=Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell"); dynamic link=shell.CreateShortcut(Path.Combine(folder,"EMEVRA.lnk")); link.TargetPath=Starter; link.Arguments="--check"; link.WorkingDirectory=Root; link.IconLocation=Path.Combine(version,"Medusa.exe")+",0"; link.Save(); if (Marshal.IsComObject(link)) Marshal.FinalReleaseComObject(link); if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
   }
   using (RegistryKey key=Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Medusa"))
   {
