@@ -15,6 +15,6 @@ mono "$top/stubs/ReleaseSite/$bin/ReleaseSite.exe" publish "$work/release" "$wor
 pkill -f "ReleaseSite.exe serve" || true
 nohup mono "$top/stubs/ReleaseSite/$bin/ReleaseSite.exe" serve "$work/site" "$port" >"$work/site.log" 2>&1 &
 export MEDUSA_RELEASE_SITES="http://127.0.0.1:$port/1/ http://127.0.0.1:$port/2/ http://127.0.0.1:$port/3/"
-export MEDUSA_RELEASE_KEY="$(cat "$work/site/public.xml")" MONO_IOMAP=all
+export MEDUSA_RELEASE_KEY="$(cat "$work/site/public.xml")"
 sleep 1
 exec mono "$work/download/MedusaSetup.exe" "$@"

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
 
@@ -85,7 +84,6 @@ public sealed class Rig : IDisposable
 
     public static string Text(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
     public bool Logged(string text) => Text(Log).Contains(text);
-    public static string Sha(byte[] bytes) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
 
     public static void Wait(Func<bool> condition, int seconds)
     {
@@ -102,7 +100,7 @@ public sealed class Rig : IDisposable
     public static string Windows() => Xdotool("search --name ^EMEVRA$");
     public static void Answer(string keys, int windows)
     {
-        Wait(() => Windows().Split('\n').Length == windows && Windows() != "", 30); Thread.Sleep(500);
+        Wait(() => Windows().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length == windows, 30); Thread.Sleep(500);
         Xdotool("windowfocus " + Windows().Split('\n').Last() + " key " + keys);
     }
 

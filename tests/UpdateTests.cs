@@ -36,8 +36,8 @@ public class UpdateTests
             Assert.NotEqual(old, rig.Current);
             Assert.Equal("2", File.ReadAllText(Path.Combine(rig.Root, "highest-build.txt")));
             Assert.True(File.Exists(Path.Combine(rig.Root, "versions", old, "data.bin")));
-            Assert.True(rig.Logged("file=objects/" + Rig.Sha(files["data.bin"].Take(65536).ToArray())));
-            Assert.False(rig.Logged("file=objects/" + Rig.Sha(files["Medusa.exe"])));
+            Assert.True(rig.Logged("file=objects/" + ReleaseSite.Hash(files["data.bin"].Take(65536).ToArray())));
+            Assert.False(rig.Logged("file=objects/" + ReleaseSite.Hash(files["Medusa.exe"])));
             Assert.Equal(2, File.ReadAllLines(rig.AppLog).Length);
         }
     }
@@ -70,7 +70,7 @@ public class UpdateTests
             rig.Publish(Rig.Files(3), 3, "other"); File.Copy(Path.Combine(rig.Home, "other/channel.json"), Path.Combine(rig.Home, "site/channel.json"), true);
             Refused("Подпись обновления не подтверждена.");
             var files = Rig.Files(4); rig.Publish(files, 3);
-            File.WriteAllBytes(Path.Combine(rig.Home, "site/objects", Rig.Sha(files["data.bin"].Take(65536).ToArray())), new byte[65536]);
+            File.WriteAllBytes(Path.Combine(rig.Home, "site/objects", ReleaseSite.Hash(files["data.bin"].Take(65536).ToArray())), new byte[65536]);
             Refused("Файл повреждён при загрузке.");
             foreach (string name in new[] { "bad.", "bad ", "a\\b" })
             {

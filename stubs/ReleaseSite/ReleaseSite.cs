@@ -44,9 +44,9 @@ public static class ReleaseSite
                 var chunks = new List<object>();
                 for (int offset = 0; offset < bytes.Length; offset += ObjectSize)
                 {
-                    byte[] piece = bytes.Skip(offset).Take(ObjectSize).ToArray();
-                    File.WriteAllBytes(Path.Combine(site, "objects", Hash(piece)), piece);
-                    chunks.Add(new Dictionary<string, object> { { "sha256", Hash(piece) }, { "size", piece.Length }, { "offset", 0 }, { "length", piece.Length } });
+                    byte[] piece = bytes.Skip(offset).Take(ObjectSize).ToArray(); string digest = Hash(piece);
+                    File.WriteAllBytes(Path.Combine(site, "objects", digest), piece);
+                    chunks.Add(new Dictionary<string, object> { { "sha256", digest }, { "size", piece.Length }, { "offset", 0 }, { "length", piece.Length } });
                 }
                 string relative = path.Substring(release.TrimEnd('/').Length + 1);
                 files.Add(new Dictionary<string, object> { { "path", relative }, { "size", bytes.Length }, { "sha256", Hash(bytes) }, { "chunks", chunks } });
@@ -59,7 +59,7 @@ public static class ReleaseSite
         }
     }
 
-    static string Hash(byte[] data)
+    public static string Hash(byte[] data)
     {
         using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
     }
