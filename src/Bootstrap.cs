@@ -119,7 +119,7 @@ class Bootstrap : Form
    if (TransferStatus != null) TransferStatus(stage + "…\nСервер " + (i + 1) + " из " + ReleaseSites.Length + ": " + host);
    LogUpdate(stage + " server=" + host + " file=" + relative);
    try { return DownloadFrom(site + relative, maximum); }
-   catch (WebException e) { last = e; LogUpdate("Network " + host + " " + e.Status + " " + e.Message); if (e.Status == WebExceptionStatus.Timeout) { SmallTransfers = true; return DownloadPieces(relative, maximum); } }
+   catch (WebException e) { last = e; LogUpdate("Network " + host + " " + e.Status + " " + e.Message); if (e.Response != null) e.Response.Close(); if (e.Status == WebExceptionStatus.Timeout) { SmallTransfers = true; return DownloadPieces(relative, maximum); } }
    catch (IOException e) { last = e; LogUpdate("Transfer " + host + " " + e.Message); }
   }
   throw new IOException("Серверы загрузки не ответили или передача прервалась. Нажми «Повторить».\nУже загруженные блоки сохранены. Журнал: %LOCALAPPDATA%/Medusa/logs/update.log", last);
