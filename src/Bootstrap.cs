@@ -148,11 +148,11 @@ class Bootstrap : Form
  {
   Exception last = null;
   for (int attempt = 0; attempt < 2; attempt++)
-  for (int i2 = 0; i2 < 3; i2++)
+  for (int i = 0; i < 3; i++)
   {
    // Mirror order here differs from ReleaseSites: the second site is tried first, then the first,
    // then the third. Two rounds give at most six attempts per part.
-   string site = new[] {ReleaseSites[1], ReleaseSites[0], ReleaseSites[2]}[i2];
+   string site = new[] {ReleaseSites[1], ReleaseSites[0], ReleaseSites[2]}[i];
    try
    {
     var request = (HttpWebRequest)WebRequest.Create(site + relative + "?part=" + index); request.AllowAutoRedirect=false; request.KeepAlive=false; request.Timeout=20000; request.ReadWriteTimeout=15000; request.UserAgent="EMEVRAInstaller/1.2";
@@ -211,7 +211,7 @@ class Bootstrap : Form
   // Object names are the SHA-256 of their contents, so the assembled bytes must hash to the name.
   // On a mismatch all saved parts are deleted, so a retry starts from scratch instead of reusing a
   // bad part.
-  if(cache!=null && Hash(result)!=relative.Substring("objects/".Length)) { for(int i2=0;i2<count;i2++){ string f=Path.Combine(cache,i2+".part"); if(File.Exists(f)) File.Delete(f); } throw new IOException("Загруженный блок повреждён. Нажми «Повторить», чтобы скачать его заново."); }
+  if(cache!=null && Hash(result)!=relative.Substring("objects/".Length)) { for(int i=0;i<count;i++){ string f=Path.Combine(cache,i+".part"); if(File.Exists(f)) File.Delete(f); } throw new IOException("Загруженный блок повреждён. Нажми «Повторить», чтобы скачать его заново."); }
   LogUpdate("Small transfer complete bytes=" + result.Length); return result;
  }
  static string ErrorSummary(Exception error) { var group=error as AggregateException; if (group != null) error=group.Flatten().InnerExceptions[0]; return error.Message; }
