@@ -49,7 +49,7 @@ class Bootstrap : Form
    string cur = Current(); string embedded = cur == null ? null : Path.Combine(cur, "_internal", "assets", "MedusaSetup.exe");
    if (embedded != null && File.Exists(embedded)) { string mode = "--delegated " + (Array.IndexOf(args, "--uninstall") >= 0 ? "--uninstall" : "--check"); Process.Start(new ProcessStartInfo(embedded, mode) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(embedded) }); return; }
   }
-  System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
+  ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
   // A per-session mutex lets only one install, update or uninstall window run at a time.
   bool first; using (new Mutex(true, @"Local\MedusaInstaller", out first)) { if (!first) { MessageBox.Show("Установка или обновление EMEVRA уже выполняется.", "EMEVRA"); return; } Application.Run(new Bootstrap()); }
  }
@@ -186,7 +186,7 @@ class Bootstrap : Form
   // the server therefore never reuses parts saved for a different one. Only "objects/" downloads
   // are cached, not channel.json.
   if (relative.StartsWith("objects/")) { cache=Path.Combine(Root,"partial-cache",Hash(System.Text.Encoding.UTF8.GetBytes(relative+"|"+first.Total+"|"+first.Tag))); Directory.CreateDirectory(cache); }
-  System.Threading.Tasks.Parallel.For(0,count,new System.Threading.Tasks.ParallelOptions{MaxDegreeOfParallelism=2},delegate(int index)
+  Parallel.For(0,count,new ParallelOptions{MaxDegreeOfParallelism=2},delegate(int index)
   {
    // Only the last part can be shorter than 8192. For total=20000 and index 2, expected is
    // 20000-16384=3616.
@@ -252,7 +252,7 @@ class Bootstrap : Form
  /// ArgumentException is ignored and work continues.
  /// </summary>
  static void WaitForLauncher() { int i=Array.IndexOf(Args,"--wait-pid"); int pid; if (i>=0 && i+1<Args.Length && int.TryParse(Args[i+1],out pid)) try { using (var process=Process.GetProcessById(pid)) for (int t=0; !process.HasExited; t++) { if (t==600) throw new IOException("Закрой лаунчер перед обновлением."); Thread.Sleep(100); } } catch (ArgumentException) {} }
- async System.Threading.Tasks.Task Install()
+ async Task Install()
  {
   working = true; ready = false; action.Enabled = false;
   try
