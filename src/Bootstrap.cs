@@ -267,7 +267,7 @@ class Bootstrap : Form
     if (Directory.Exists(requested) && Directory.GetFileSystemEntries(requested).Length>0 && (!File.Exists(Path.Combine(requested,"current.txt")) || !File.Exists(Path.Combine(requested,"Medusa.exe"))) && (!File.Exists(Path.Combine(requested,"emevra-install.txt")) || File.ReadAllText(Path.Combine(requested,"emevra-install.txt"))!="EMEVRA installation v1")) throw new IOException("Выбери пустую папку или папку установленной EMEVRA.");
     Root=requested; Directory.CreateDirectory(Root); File.WriteAllText(Path.Combine(Root,"emevra-install.txt"),"EMEVRA installation v1");
    }
-   installPath.Enabled = false; browse.Enabled = false; string result = await Task.Run((Func<string>)InstallFiles); target = result; working = false; ready = true; action.Enabled = true; action.Text="Открыть EMEVRA"; progress.Value=100;
+   installPath.Enabled = false; browse.Enabled = false; target = await Task.Run(InstallFiles); working = false; ready = true; action.Enabled = true; action.Text="Открыть EMEVRA"; progress.Value=100;
    status.Text="EMEVRA установлена.\nОбновления проверяются при каждом запуске.\nЯрлык добавлен на рабочий стол."; if (Array.IndexOf(Args,"--check") >= 0 || Array.IndexOf(Args,"--update") >= 0 || string.Equals(Application.ExecutablePath,Starter,StringComparison.OrdinalIgnoreCase)) { Launch(target); Close(); }
   }
   catch (Exception e) { LogUpdate(e.ToString()); working=false; action.Enabled=true; action.Text="Повторить"; installPath.Enabled=true; browse.Enabled=true; status.Text="Не удалось завершить обновление. Готовые части сохранены.\n" + ErrorSummary(e) + "\nЖурнал: %LOCALAPPDATA%/Medusa/logs/update.log"; }
